@@ -88,10 +88,10 @@ namespace XmlToCsv
             Encoding enc = null;
 
             // Makes at most two attempts: the first uses the encoding XmlTextReader detects, and
-            // after any failure the second reads with Encoding.Default. Columns collected before a
-            // failure stay in nodes.
+            // after any failure the second reads with Encoding.Default.
             while (l < 2 && !ok)
             {
+                nodes.Clear();
                 try
                 {
                     XmlTextReader tr;

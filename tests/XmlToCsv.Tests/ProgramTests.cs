@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace XmlToCsv.Tests
+{
+	// Program keeps its options and columns in static fields, so each test starts the built
+	// program as its own process, in a fresh folder holding the input it wrote.
+	public class ProgramTests : IDisposable
+	{
+		const string Livres = "<?xml version=\"1.0\"?><catalog>"
+			+ "<book id=\"1\"><title>Café</title><tag>a</tag><tag>b</tag></book>"
+			+ "<book id=\"2\"><title>Thé</title><tag>c</tag></book></catalog>";
+
+		string dossier = Directory.CreateTempSubdirectory().FullName;
+
+		public void Dispose()
+		{
+			Directory.Delete(dossier, true);
+		}
+
+		void Ecrire(string nom, string texte)
+		{
+			File.WriteAllText(Path.Combine(dossier, nom), texte);
+		}
+
+		string[] Lancer(string sortie, params string[] args)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("dotnet") { WorkingDirectory = dossier };
+			psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "XmlToCsv.dll"));
+			foreach (string a in args)
+			{
+				psi.ArgumentList.Add(a);
+			}
+			Process.Start(psi).WaitForExit();
+			string chemin = Path.Combine(dossier, sortie);
+			return File.Exists(chemin) ? File.ReadAllLines(chemin) : null;
+		}
+
+		[Fact]
+		public void Convert_WritesHeaderAndRowsInAscii()
+		{
+			Ecrire("books.xml", Livres);
+			Assert.Equal(new[] {
+				"catalog book title;catalog book tag;catalog book tag1;",
+				"Caf?;a;b;",
+				"Th?;c;b;" }, Lancer("books.CSV", "books.xml"));
+		}
+
+		[Fact]
+		public void Sep_IsADecimalCharacterCode()
+		{
+			Ecrire("books.xml", Livres);
+			Assert.Equal("Caf?,a,b,", Lancer("books.CSV", "SEP=44", "books.xml")[1]);
+		}
+
+		[Fact]
+		public void Nom_NamesTheOutputAndAddsCsvWhenItHasNoDot()
+		{
+			Ecrire("books.xml", Livres);
+			Assert.Equal(3, Lancer("sortie.CSV", "NOM=sortie", "books.xml").Length);
+			Assert.Equal(3, Lancer("sortie.txt", "NOM=sortie.txt", "books.xml").Length);
+		}
+
+		[Fact]
+		public void NonTitre_LeavesOutTheHeader()
+		{
+			Ecrire("books.xml", Livres);
+			Assert.Equal(new[] { "Caf?;a;b;", "Th?;c;b;" }, Lancer("books.CSV", "NON_TITRE", "books.xml"));
+		}
+
+		[Fact]
+		public void Txl_PadsOrCutsToWidthsAndDropsZeroWidthFieldsWithoutSep()
+		{
+			Ecrire("books.xml", Livres);
+			Ecrire("gabarit.txl", "2;0;3");
+			Assert.Equal(new[] { "Ca;b  ;", "Th;b  ;" }, Lancer("books.CSV", "TXL=gabarit.txl", "books.xml"));
+			Assert.Equal(new[] { "Ca;;b  ;", "Th;;b  ;" }, Lancer("books.CSV", "TXL=gabarit.txl", "SEP=59", "books.xml"));
+		}
+
+		[Fact]
+		public void ErrorPaths()
+		{
+			// No input named, or one that does not exist: nothing is written.
+			Assert.Null(Lancer("absent.CSV", "absent.xml"));
+			Assert.Empty(Directory.GetFileSystemEntries(dossier));
+
+			Ecrire("books.xml", Livres);
+			Assert.Equal("Caf?\0a\0b\0", Lancer("books.CSV", "SEP=x", "books.xml")[1]);
+
+			// A template whose first line cannot be read is ignored.
+			Ecrire("vide.txl", "");
+			Assert.Equal("catalog book title;catalog book tag;catalog book tag1;", Lancer("books.CSV", "TXL=vide.txl", "books.xml")[0]);
+		}
+
+		[Fact]
+		public void SecondAttempt_StartsFromEmptyColumns()
+		{
+			File.WriteAllBytes(Path.Combine(dossier, "l.xml"), Encoding.Latin1.GetBytes(
+				"<?xml version=\"1.0\" encoding=\"UTF-8\"?><r><p><n>Café</n><v>1</v></p><p><n>Thé</n><v>2</v></p></r>"));
+			Assert.Equal(new[] { "r p n;r p v;", "Caf?;1;", "Th?;2;" }, Lancer("l.CSV", "l.xml"));
+		}
+	}
+}
