@@ -14,6 +14,9 @@ namespace XmlToCsv.Tests
 			+ "<book id=\"1\"><title>Café</title><tag>a</tag><tag>b</tag></book>"
 			+ "<book id=\"2\"><title>Thé</title><tag>c</tag></book></catalog>";
 
+		static readonly string[] Sortie = {
+			"catalog book title;catalog book tag;catalog book tag1;", "Caf?;a;b;", "Th?;c;b;" };
+
 		string dossier = Directory.CreateTempSubdirectory().FullName;
 
 		public void Dispose()
@@ -43,32 +46,29 @@ namespace XmlToCsv.Tests
 		public void Convert_WritesHeaderAndRowsInAscii()
 		{
 			Ecrire("books.xml", Livres);
-			Assert.Equal(new[] {
-				"catalog book title;catalog book tag;catalog book tag1;",
-				"Caf?;a;b;",
-				"Th?;c;b;" }, Lancer("books.CSV", "books.xml"));
+			Assert.Equal(Sortie, Lancer("books.CSV", "books.xml"));
 		}
 
 		[Fact]
 		public void Sep_IsADecimalCharacterCode()
 		{
 			Ecrire("books.xml", Livres);
-			Assert.Equal("Caf?,a,b,", Lancer("books.CSV", "SEP=44", "books.xml")[1]);
+			Assert.Equal(Array.ConvertAll(Sortie, s => s.Replace(';', ',')), Lancer("books.CSV", "SEP=44", "books.xml"));
 		}
 
 		[Fact]
 		public void Nom_NamesTheOutputAndAddsCsvWhenItHasNoDot()
 		{
 			Ecrire("books.xml", Livres);
-			Assert.Equal(3, Lancer("sortie.CSV", "NOM=sortie", "books.xml").Length);
-			Assert.Equal(3, Lancer("sortie.txt", "NOM=sortie.txt", "books.xml").Length);
+			Assert.Equal(Sortie, Lancer("sortie.CSV", "NOM=sortie", "books.xml"));
+			Assert.Equal(Sortie, Lancer("sortie.txt", "NOM=sortie.txt", "books.xml"));
 		}
 
 		[Fact]
 		public void NonTitre_LeavesOutTheHeader()
 		{
 			Ecrire("books.xml", Livres);
-			Assert.Equal(new[] { "Caf?;a;b;", "Th?;c;b;" }, Lancer("books.CSV", "NON_TITRE", "books.xml"));
+			Assert.Equal(Sortie[1..], Lancer("books.CSV", "NON_TITRE", "books.xml"));
 		}
 
 		[Fact]
@@ -88,11 +88,11 @@ namespace XmlToCsv.Tests
 			Assert.Empty(Directory.GetFileSystemEntries(dossier));
 
 			Ecrire("books.xml", Livres);
-			Assert.Equal("Caf?\0a\0b\0", Lancer("books.CSV", "SEP=x", "books.xml")[1]);
+			Assert.Equal(Array.ConvertAll(Sortie, s => s.Replace(';', '\0')), Lancer("books.CSV", "SEP=x", "books.xml"));
 
 			// A template whose first line cannot be read is ignored.
 			Ecrire("vide.txl", "");
-			Assert.Equal("catalog book title;catalog book tag;catalog book tag1;", Lancer("books.CSV", "TXL=vide.txl", "books.xml")[0]);
+			Assert.Equal(Sortie, Lancer("books.CSV", "TXL=vide.txl", "books.xml"));
 		}
 
 		[Fact]
