@@ -145,10 +145,11 @@ namespace XmlToCsv
                                         nodes.Add(nn);
                                     }
                                     idNode = nodes.IndexOf(nn);
-                                    // A self-closing element produces no EndElement, so its name
-                                    // is popped off the path here.
+                                    // A self-closing element produces no EndElement, so its empty
+                                    // value is added and its name popped off the path here.
                                     if (tr.IsEmptyElement)
                                     {
+                                        nodes[idNode].values.Add("");
                                         if (xml_parents.LastIndexOf(' ') >= 0)
                                         {
                                             xml_parents = xml_parents.Substring(0, xml_parents.LastIndexOf(' '));
@@ -161,6 +162,7 @@ namespace XmlToCsv
                                     nodes[idNode].countOpen++;
                                     break;
 
+                                case XmlNodeType.CDATA:
                                 case XmlNodeType.Text:
                                     if (idNode >= 0)
                                     {
@@ -200,6 +202,7 @@ namespace XmlToCsv
                     l++;
                 }
             }
+            if (!ok) { Environment.ExitCode = 1; return; }
 
 			try
 			{
@@ -232,10 +235,9 @@ namespace XmlToCsv
 						{
 							if (numValue < nodes[numNode].values.Count)
 							{
-								// Without SEP= and with a template, fields are written back to
-								// back with no separator; FormatTXL(champ, " ") is empty only when
-								// the template width for this field is 0.
-								if (!SEP_defini && FormatTXL(champ, " ") == "")
+								// Without SEP=, the fields the template covers are written back
+								// to back with no separator.
+								if (!SEP_defini && TXL_champs != null && champ < TXL_champs.Length)
 								{
 									value += FormatTXL(champ, nodes[numNode].values[numValue]);
 								}
@@ -247,7 +249,7 @@ namespace XmlToCsv
 							}
 							else if (nodes[numNode].values.Count > 0)
 							{
-								if (!SEP_defini && FormatTXL(champ, " ") == "")
+								if (!SEP_defini && TXL_champs != null && champ < TXL_champs.Length)
 								{
 									value += FormatTXL(champ, nodes[numNode].values[nodes[numNode].values.Count - 1]);
 								}
@@ -266,6 +268,7 @@ namespace XmlToCsv
 			}
 			catch (Exception)
 			{
+				Environment.ExitCode = 1;
 			}
 
 		}
@@ -291,6 +294,11 @@ namespace XmlToCsv
 				// Pads with spaces and then cuts to exactly the template width: width 5 turns "ab"
 				// into "ab   " and "abcdefg" into "abcde".
 				return n.Substring(0, TXL_champs[champ]);
+			}
+			else if (value.IndexOfAny(new char[] { SEP, '"', '\r', '\n' }) >= 0)
+			{
+				// A field holding the separator, a quote or a line break is quoted, its quotes doubled.
+				return "\"" + value.Replace("\"", "\"\"") + "\"";
 			}
 			else
 			{

@@ -47,6 +47,11 @@ namespace XmlToCsv.Tests
 		{
 			Ecrire("books.xml", Livres);
 			Assert.Equal(Sortie, Lancer("books.CSV", "books.xml"));
+
+			// A self-closing element keeps its column's rows aligned, CDATA is text, and a value
+			// holding the separator or a quote is quoted.
+			Ecrire("p.xml", "<?xml version=\"1.0\"?><r><p><n>a;\"b\"</n><d/></p><p><n><![CDATA[c]]></n><d>x</d></p></r>");
+			Assert.Equal(new[] { "r p n;r p d;", "\"a;\"\"b\"\"\";;", "c;x;" }, Lancer("p.CSV", "p.xml"));
 		}
 
 		[Fact]
@@ -72,11 +77,11 @@ namespace XmlToCsv.Tests
 		}
 
 		[Fact]
-		public void Txl_PadsOrCutsToWidthsAndDropsZeroWidthFieldsWithoutSep()
+		public void Txl_PadsOrCutsToWidthsWithNoSeparatorWithoutSep()
 		{
 			Ecrire("books.xml", Livres);
 			Ecrire("gabarit.txl", "2;0;3");
-			Assert.Equal(new[] { "Ca;b  ;", "Th;b  ;" }, Lancer("books.CSV", "TXL=gabarit.txl", "books.xml"));
+			Assert.Equal(new[] { "Cab  ", "Thb  " }, Lancer("books.CSV", "TXL=gabarit.txl", "books.xml"));
 			Assert.Equal(new[] { "Ca;;b  ;", "Th;;b  ;" }, Lancer("books.CSV", "TXL=gabarit.txl", "SEP=59", "books.xml"));
 		}
 
@@ -86,6 +91,10 @@ namespace XmlToCsv.Tests
 			// No input named, or one that does not exist: nothing is written.
 			Assert.Null(Lancer("absent.CSV", "absent.xml"));
 			Assert.Empty(Directory.GetFileSystemEntries(dossier));
+
+			// A file that fails on both attempts writes no partial CSV.
+			Ecrire("coupe.xml", "<r><p><n>a</n></p><p><n>b");
+			Assert.Null(Lancer("coupe.CSV", "coupe.xml"));
 
 			Ecrire("books.xml", Livres);
 			Assert.Equal(Array.ConvertAll(Sortie, s => s.Replace(';', '\0')), Lancer("books.CSV", "SEP=x", "books.xml"));
