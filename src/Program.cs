@@ -212,15 +212,15 @@ namespace XmlToCsv
 				// fixed-width data rows.
 				if (!NON_TITRE && TXL == "")
 				{
-					string sep = "";
+					string titre = "";
 					for (int i = 0; i < nodes.Count; i++)
 					{
 						if (nodes[i].values.Count > 0)
 						{
-							sep += nodes[i].name + SEP;
+							titre += nodes[i].name + SEP;
 						}
 					}
-					w.WriteLine(sep);
+					w.WriteLine(titre);
 				}
 				// The row count equals the largest number of values held by any single column.
 				int nMaxValues = MaxValues();
